@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using ZennoLab.InterfacesLibrary.Enums.Log;
 using ZennoLab.InterfacesLibrary.Enums.Http;
+using ZennoLab.InterfacesLibrary;
 
 /// <summary>
 /// These lock objects are separate from the ones on ProjectStub.SyncObjects, so locking ListSyncer
