@@ -538,4 +538,9 @@ namespace CSharpMedic.Services
             return string.Join(Environment.NewLine, lines.Select(l => pad + l));
         }
     }
+
+    /// <summary>
+    /// Вид кода, от которого зависит подготовка к компиляции.
+    /// </summary>
+    public enum CodeType { Fragment, TopLevelStatements, Full }
 }

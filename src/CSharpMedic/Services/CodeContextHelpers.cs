@@ -12,7 +12,7 @@ namespace CSharpMedic.Services
         /// </summary>
         /// <param name="code">The source code text to process. If null, empty, or consists only of whitespace, the original string is returned unchanged.</param>
         /// <returns>A transformed source string with duplicate using directives removed and other lines appended in their original order; if no using directives are present or processing fails, the original text is returned.</returns>
-        public static string RemoveDuplicateUsings(string code)
+        public static string RemoveDuplicateUsings(this string code)
         {
             if (string.IsNullOrWhiteSpace(code)) return code;
 
@@ -69,6 +69,12 @@ namespace CSharpMedic.Services
                 return code;
             }
         }
+
+        /// <summary>
+        /// Splits text into lines on "\r\n", "\r" and "\n", keeping empty lines.
+        /// </summary>
+        public static string[] SplitLines(this string text) =>
+            text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 
         /// <summary>
         /// Determines whether the specified text contains any of the given substrings using ordinal string comparison.

@@ -16,6 +16,9 @@ using CSharpMedic.Infrastructure;
 
 namespace CSharpMedic.Services;
 
+/// <summary>How CompilationHelper wraps code: a script body or a full class file.</summary>
+public enum CodeKind { Script, FullClass }
+
 public class CompilationHelper
 {
     private readonly LanguageVersion _langVersion;
