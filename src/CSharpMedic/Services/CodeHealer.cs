@@ -561,19 +561,19 @@ namespace CSharpMedic.Services
             }
             else
             {
+                int shown = 0;
                 foreach (var group in groups.Take(3))
                 {
                     ConsoleHelper.WriteLine($"   {group.Key}: {group.Count()} ошибок", ConsoleColor.Red);
                     foreach (var err in group.Take(2))
                     {
+                        shown++;
                         var line = err.Location.GetLineSpan().StartLinePosition.Line + 1;
                         ConsoleHelper.WriteLine($"      [{line}] {err.GetMessage()}", ConsoleColor.Red);
                     }
                 }
-                // The tail count assumes at most five errors were shown, which holds only when the
-                // shown groups add up to exactly five.
-                if (errors.Count > 5)
-                    ConsoleHelper.WriteLine($"   ... и ещё {errors.Count - 5} ошибок", ConsoleColor.Red);
+                if (errors.Count > shown)
+                    ConsoleHelper.WriteLine($"   ... и ещё {errors.Count - shown} ошибок", ConsoleColor.Red);
             }
         }
 
