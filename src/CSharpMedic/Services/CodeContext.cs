@@ -279,9 +279,9 @@ namespace CSharpMedic.Services
                 string code = $"{usingBlock}\n\npublic class {wrapperName}\n{{\n{IndentLines(fragment, 4)}\n}}";
                 return (code, wrapperName);
             }
-            // Runs after the type check and before the statement check, so anything with
-            // parentheses, such as "Foo(1);", is placed directly in the class body rather than in
-            // TempMethod.
+            // Runs after the type check and before the statement check, so a declaration with
+            // parentheses, such as "void Foo() { }", is placed directly in the class body; calls and
+            // assignments such as "Foo(1);" go to TempMethod.
             if (IsLikelyMember(fragment))
             {
                 string code = $"{usingBlock}\n\npublic class {wrapperName}\n{{\n{IndentLines(fragment, 4)}\n}}";
@@ -438,10 +438,13 @@ namespace CSharpMedic.Services
         /// <param name="code">Код для проверки.</param>
         /// <returns>true, если код похож на член типа.</returns>
         private static bool IsLikelyMember(string code) =>
-            code.Contains("(") && code.Contains(")") ||
+            // Code made only of calls and assignments is a statement, whatever its parentheses.
+            !CSharpSyntaxTree.ParseText(code).GetCompilationUnitRoot().Members
+                .All(m => m is GlobalStatementSyntax { Statement: ExpressionStatementSyntax }) &&
+            (code.Contains("(") && code.Contains(")") ||
             CodeContextHelpers.ContainsAny(code, "{ get;", "{ set;") ||
             code.Contains("=>") && !code.Contains("(") ||
-            (code.TrimEnd().EndsWith(";") && !code.Contains("(") && !code.Contains(")"));
+            (code.TrimEnd().EndsWith(";") && !code.Contains("(") && !code.Contains(")")));
 
         /// <summary>
         /// Проверяет, похож ли код на выполняемый statement (выражение, присваивание, если/for/while).
@@ -470,9 +473,10 @@ namespace CSharpMedic.Services
                 var classes = root.DescendantNodes().OfType<ClassDeclarationSyntax>().ToList();
                 if (classes.Any())
                 {
-                    // Members from every class, nested ones included, are flattened into one list;
-                    // a nested class shows up both as a member and through its own members.
-                    var members = classes.SelectMany(c => c.Members).ToList();
+                    // Members of the outermost classes are joined into one list; a nested class
+                    // shows up once, as a member of the class that holds it.
+                    var members = classes.Where(c => !c.Ancestors().OfType<ClassDeclarationSyntax>().Any())
+                        .SelectMany(c => c.Members).ToList();
                     if (members.Any())
                     {
                         return string.Join(Environment.NewLine + Environment.NewLine,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace CSharpMedic.Services
 {
@@ -29,11 +30,12 @@ namespace CSharpMedic.Services
                 {
                     var t = line.Trim();
                     // Directive lines start with "using " but using statements and declarations
-                    // also do; "using (" and "using var " are excluded so they stay in place,
-                    // though other forms such as "using static" are still treated as directives.
+                    // also do; "using (", "using var " and "using Type name =" are excluded so they
+                    // stay in place, while "using static" and "using Alias =" are directives.
                     if (t.StartsWith("using ", StringComparison.Ordinal)
                         && !t.StartsWith("using (", StringComparison.Ordinal)
-                        && !t.StartsWith("using var ", StringComparison.Ordinal))
+                        && !t.StartsWith("using var ", StringComparison.Ordinal)
+                        && !Regex.IsMatch(t, @"^using\s+[^=;(]+\s+\w+\s*="))
                     {
                         // The key is the trimmed line with a semicolon appended when missing, so
                         // "using System" and "using System;" count as one directive and

@@ -48,11 +48,11 @@ public class CompilationHelper
 
         // Ищем объявления типов верхнего уровня (class/struct/interface/enum/record/namespace)
         var hasNamespace = Regex.IsMatch(cleanCode, @"^\s*namespace\s+[\w\.]+", RegexOptions.Multiline);
-        var hasClass = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?(static\s+|abstract\s+)?class\s+\w+", RegexOptions.Multiline);
+        var hasClass = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?(static\s+|abstract\s+|sealed\s+|partial\s+)*class\s+\w+", RegexOptions.Multiline);
         var hasStruct = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?(readonly\s+)?struct\s+\w+", RegexOptions.Multiline);
         var hasInterface = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?interface\s+\w+", RegexOptions.Multiline);
         var hasEnum = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?enum\s+\w+", RegexOptions.Multiline);
-        var hasRecord = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?record\s+\w+", RegexOptions.Multiline);
+        var hasRecord = Regex.IsMatch(cleanCode, @"^\s*(public\s+|private\s+|internal\s+)?(sealed\s+|abstract\s+|partial\s+)*record\s+\w+", RegexOptions.Multiline);
 
         // One matching declaration is enough to treat the whole input as a full class. The
         // patterns allow leading whitespace, so an indented nested type also counts.
@@ -214,14 +214,18 @@ public class CompilationHelper
 
         var lines = code.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None).ToList();
         int insertIndex = 0;
+        bool inBlockComment = false;
         for (int i = 0; i < lines.Count; i++)
         {
             var t = lines[i].Trim();
-            // The insertion point moves past the leading run of usings, comments and blank lines;
-            // the first other line stops the scan. For example, with two usings and a blank line
-            // on top, the new usings go in at index 3.
-            if (t.StartsWith("using ") || t.StartsWith("//") || t.StartsWith("/*") || string.IsNullOrWhiteSpace(t))
+            // The insertion point moves past the leading run of usings, comments (a block comment
+            // up to its closing line) and blank lines; the first other line stops the scan. For
+            // example, with two usings and a blank line on top, the new usings go in at index 3.
+            if (inBlockComment || t.StartsWith("using ") || t.StartsWith("//") || t.StartsWith("/*") || string.IsNullOrWhiteSpace(t))
+            {
                 insertIndex = i + 1;
+                inBlockComment = (inBlockComment || t.StartsWith("/*")) && !t.Contains("*/");
+            }
             else
                 break;
         }
@@ -252,6 +256,7 @@ public class CompilationHelper
 
         var sanitizedRoot = SyntaxFactory
             .CompilationUnit()
+            .WithUsings(root.Usings)
             .WithMembers(SyntaxFactory.List(data.topLevelMembers))
             .NormalizeWhitespace(indentation: "    ", eol: "\r\n", elasticTrivia: false);
 
@@ -325,6 +330,14 @@ public class CompilationHelper
             cleaned = ";";
 
         var usings = GetStandardUsings();
+        // The script's own using directives go to the top of the file, after the standard ones.
+        var scriptRoot = CSharpSyntaxTree.ParseText(cleaned).GetCompilationUnitRoot();
+        if (scriptRoot.Usings.Any())
+        {
+            usings += "\n" + scriptRoot.Usings.ToFullString().Trim();
+            scriptRoot = scriptRoot.WithUsings(default);
+            cleaned = scriptRoot.ToFullString();
+        }
 
         // Используем синтаксический дерево для проверки наличия await без ложных срабатывания на словах вроде "await"
         bool needsAwait = false;
@@ -342,8 +355,9 @@ public class CompilationHelper
             needsAwait = cleaned.Contains(" await ") || cleaned.Contains("await ");
         }
 
-        // Заменяем return без аргументов на return null
-        var patched = Regex.Replace(cleaned, @"\breturn\s*;", "return null;", RegexOptions.Multiline);
+        // Заменяем return без аргументов на return null; в локальных функциях и лямбдах он остаётся
+        var patched = Regex.Replace(cleaned, @"\breturn\s*;", m => scriptRoot.FindToken(m.Index).Parent!.Ancestors()
+            .Any(a => a is LocalFunctionStatementSyntax or AnonymousFunctionExpressionSyntax) ? m.Value : "return null;", RegexOptions.Multiline);
 
         var sb = new StringBuilder();
         sb.AppendLine(usings);
