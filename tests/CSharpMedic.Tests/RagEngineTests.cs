@@ -1,3 +1,6 @@
+using System.Net;
+using System.Text;
+
 namespace CSharpMedic.Tests;
 
 public class RagEngineTests
@@ -76,5 +79,52 @@ public class RagEngineTests
         Assert.EndsWith("...", context);
         Assert.True(context.Length < longPassage.Length);
         Assert.StartsWith(context[..^3], longPassage);
+    }
+
+    [Fact]
+    public async Task LoadDocuments_FailsInsteadOfHangingWhenEveryBatchFails()
+    {
+        var folder = DocumentsFolder(("proxy.md", ProxyDoc), ("tables.md", TableDoc),
+            ("logs.md", "Send messages to the log with the info, warning and error helpers of the project."));
+        // No server listens there; one consumer and a channel of one leave the third batch waiting.
+        using var rag = new RagEngine(Path.Combine(folder, "docs"), TestSupport.FreeBaseUrl(), "embed",
+            cachePath: Path.Combine(folder, "cache"), batchSize: 1, maxRetries: 0,
+            maxConcurrentBatches: 1, channelCapacity: 1);
+
+        var error = await Assert.ThrowsAsync<Exception>(() => rag.LoadDocumentsAsync().WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.StartsWith("All embedding models failed", error.Message);
+    }
+
+    [Fact]
+    public async Task LoadDocuments_RetriesAnEmbeddingRequestThatTimedOut()
+    {
+        var folder = DocumentsFolder(("proxy.md", ProxyDoc));
+        var baseUrl = TestSupport.FreeBaseUrl();
+        using var server = new HttpListener();
+        server.Prefixes.Add(baseUrl + "/");
+        server.Start();
+        int requests = 0;
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await server.GetContextAsync(); }
+                catch (Exception) { break; }
+                // The first request is never answered, so the client's timeout ends it.
+                if (++requests == 1) continue;
+                var bytes = Encoding.UTF8.GetBytes("{\"data\":[{\"embedding\":[1.0,0.0]}]}");
+                context.Response.ContentType = "application/json";
+                context.Response.OutputStream.Write(bytes);
+                context.Response.Close();
+            }
+        });
+        using var rag = new RagEngine(Path.Combine(folder, "docs"), baseUrl, "embed",
+            cachePath: Path.Combine(folder, "cache"), maxRetries: 1, retryDelayMs: 10, timeoutSeconds: 1);
+
+        await rag.LoadDocumentsAsync();
+
+        Assert.Equal(1, rag.ChunksCount);
+        Assert.Equal(2, requests);
     }
 }
