@@ -32,6 +32,7 @@ public static class TokenEstimator
             else if (c <= 0x04FF) cyrillic++;                           // Greek + Cyrillic
             else if (c is >= '\u4E00' and <= '\u9FFF') cjk++;              // CJK Unified Ideographs
             else if (c is >= '\u3040' and <= '\u30FF') cjk++;              // Japanese Kana
+            else if (c is >= '\uAC00' and <= '\uD7AF') cjk++;              // Korean Hangul syllables
         }
 
         // Ties go to Latin first, then Cyrillic.
