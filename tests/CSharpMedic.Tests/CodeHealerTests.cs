@@ -17,4 +17,14 @@ public class CodeHealerTests
         Assert.Null(await healer.HealAsync(code));
         Assert.Contains(log.Lines, l => l.Message == "   ... и ещё 8 ошибок");
     }
+
+    [Fact]
+    public async Task HealAsync_HealsAFragmentThroughTheStandIn()
+    {
+        using var server = TestSupport.StartStandIn(out var baseUrl);
+        using var healer = new CodeHealer(new HealerOptions(ApiUrl: baseUrl + "/v1/chat/completions", Optimize: false));
+
+        Assert.Equal("private readonly List<string> _names = new List<string>();",
+            await healer.HealAsync("private readonly List<string> _names = new List<string>()"));
+    }
 }

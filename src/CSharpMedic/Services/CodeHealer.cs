@@ -458,10 +458,12 @@ namespace CSharpMedic.Services
                 {
                     if (_options.Verbose)
                         ConsoleHelper.WriteLine("📦 Извлечён фрагмент из полного кода", ConsoleColor.Cyan);
-                    return fragment;
+                    code = fragment;
                 }
             }
-            return code;
+            // A fragment goes back into its wrapper class, which the compiler and ExtractFinalCode
+            // expect.
+            return context.Type == CodeType.Fragment ? $"public class {context.WrapperName}\n{{\n{code}\n}}" : code;
         }
 
         /// <summary>
