@@ -27,4 +27,14 @@ public class CodeHealerTests
         Assert.Equal("private readonly List<string> _names = new List<string>();",
             await healer.HealAsync("private readonly List<string> _names = new List<string>()"));
     }
+
+    [Fact]
+    public async Task HealAsync_KeepsTheHealedCodeWhenTheOptimizerGetsNoAnswer()
+    {
+        const string code = "var total = 2 + 3;\nConsole.WriteLine(total);";
+        var options = new HealerOptions(ApiUrl: TestSupport.FreeBaseUrl() + "/v1/chat/completions", MaxRetries: 0);
+        using var healer = new CodeHealer(options);
+
+        Assert.Equal(code, await healer.HealAsync(code));
+    }
 }

@@ -50,8 +50,15 @@ public class OptimizerHelper : IDisposable
     {
         var stopwatch = Stopwatch.StartNew();
         
-        // RAG-обогащённая оптимизация
-        string optimized = await _ai.OptimizeWithRagAsync(code, isTopLevel: isTopLevel, isFragment: isFragment, ct);
+        // RAG-обогащённая оптимизация; a request that fails, not cancelled by the caller, gives
+        // the input back, so the healed code it was given is not lost.
+        string optimized;
+        try { optimized = await _ai.OptimizeWithRagAsync(code, isTopLevel: isTopLevel, isFragment: isFragment, ct); }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            ConsoleHelper.WriteWarning("⚠️ Оптимизация не удалась: " + ex.Message);
+            return code;
+        }
 
         // An empty or whitespace-only reply counts as a failed attempt, and the caller gets the
         // input back unchanged rather than an empty document.
