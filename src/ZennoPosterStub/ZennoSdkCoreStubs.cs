@@ -29,9 +29,9 @@ namespace ZennoPosterStub
         /// go through its instance, even when they are called on a ProjectStub created somewhere
         /// else.
         /// </summary>
-        private static readonly Zenno _z = new Zenno();
-        public static ProjectStub project => _z.project;
-        public static InstanceStub instance => _z.instance;
+        private static readonly Zenno _zenno = new Zenno();
+        public static ProjectStub project => _zenno.project;
+        public static InstanceStub instance => _zenno.instance;
     }
     public class Zenno
     {
@@ -55,14 +55,14 @@ namespace ZennoPosterStub
     // ── Context ──────────────────────────────────
     public class ContextStub : IContext
     {
-        private readonly Dictionary<string, object> _c = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         public object this[string name]
         {
             // A missing key returns null and nothing is stored. Keys are case-sensitive here,
             // unlike the list, table and variable collections, which ignore case. A null key
             // throws from Dictionary.
-            get { return _c.TryGetValue(name, out var v) ? v : null; }
-            set { _c[name] = value; }
+            get { return _values.TryGetValue(name, out var v) ? v : null; }
+            set { _values[name] = value; }
         }
     }
 
@@ -72,7 +72,7 @@ namespace ZennoPosterStub
         /// <summary>
         /// Names are matched ignoring case, so Lists["Foo"] and Lists["foo"] are the same list.
         /// </summary>
-        private readonly Dictionary<string, ZennoList> _l =
+        private readonly Dictionary<string, ZennoList> _lists =
             new Dictionary<string, ZennoList>(StringComparer.OrdinalIgnoreCase);
         public ZennoList this[string name]
         {
@@ -80,8 +80,8 @@ namespace ZennoPosterStub
             {
                 // Reading an unknown name creates and stores an empty list, so a lookup never
                 // returns null.
-                if (!_l.ContainsKey(name)) _l[name] = new ZennoList();
-                return _l[name];
+                if (!_lists.ContainsKey(name)) _lists[name] = new ZennoList();
+                return _lists[name];
             }
         }
     }
@@ -89,7 +89,7 @@ namespace ZennoPosterStub
     // ── ZennoTableCollection (project.Tables) ────
     public class ZennoTableCollection
     {
-        private readonly Dictionary<string, IZennoTable> _t =
+        private readonly Dictionary<string, IZennoTable> _tables =
             new Dictionary<string, IZennoTable>(StringComparer.OrdinalIgnoreCase);
         public IZennoTable this[string name]
         {
@@ -97,8 +97,8 @@ namespace ZennoPosterStub
             {
                 // Reading an unknown name creates and stores an empty ZennoTable. Later reads with
                 // any casing of that name return the same object.
-                if (!_t.ContainsKey(name)) _t[name] = new ZennoTable();
-                return _t[name];
+                if (!_tables.ContainsKey(name)) _tables[name] = new ZennoTable();
+                return _tables[name];
             }
         }
     }
@@ -122,25 +122,25 @@ namespace ZennoPosterStub
     // ── ZennoTable (IZennoTable) ─────────────────
     public class ZennoTable : IZennoTable
     {
-        private readonly List<Dictionary<string, string>> _r = new List<Dictionary<string, string>>();
-        private bool _b;
-        public void Bind(string p) { _b = true; }
-        public void Unbind() { _b = false; }
-        public bool IsBound => _b;
-        public int RowCount => _r.Count;
+        private readonly List<Dictionary<string, string>> _rows = new List<Dictionary<string, string>>();
+        private bool _isBound;
+        public void Bind(string p) { _isBound = true; }
+        public void Unbind() { _isBound = false; }
+        public bool IsBound => _isBound;
+        public int RowCount => _rows.Count;
         /// <summary>
         /// The column count comes from the first row only. Later rows may hold more or fewer keys.
         /// </summary>
-        public int ColumnsCount => _r.Count > 0 ? _r[0].Count : 0;
+        public int ColumnsCount => _rows.Count > 0 ? _rows[0].Count : 0;
         public string this[int row, string col]
         {
             // An out-of-range row or an absent column reads as "", never as null and never as an
             // exception.
-            get { return (row >= 0 && row < _r.Count && _r[row].ContainsKey(col)) ? _r[row][col] : ""; }
+            get { return (row >= 0 && row < _rows.Count && _rows[row].ContainsKey(col)) ? _rows[row][col] : ""; }
             // This pads the table with empty rows up to the target row. Writing row 5 into an
             // empty table leaves six rows, and rows 0 to 4 are empty. A negative row skips the
             // loop and then throws ArgumentOutOfRangeException.
-            set { while (_r.Count <= row) _r.Add(new Dictionary<string, string>()); _r[row][col] = value; }
+            set { while (_rows.Count <= row) _rows.Add(new Dictionary<string, string>()); _rows[row][col] = value; }
         }
         public string this[int row, int col]
         {
@@ -148,38 +148,38 @@ namespace ZennoPosterStub
             {
                 // The column bounds are checked against that row's own key count, because rows can
                 // have different widths.
-                if (row < 0 || row >= _r.Count || col < 0 || col >= _r[row].Count) return "";
+                if (row < 0 || row >= _rows.Count || col < 0 || col >= _rows[row].Count) return "";
                 // A numeric column is the position in the row's key enumeration. It is not a fixed
                 // schema shared by all rows.
-                return _r[row].Values.ElementAt(col);
+                return _rows[row].Values.ElementAt(col);
             }
             set
             {
-                while (_r.Count <= row) _r.Add(new Dictionary<string, string>());
+                while (_rows.Count <= row) _rows.Add(new Dictionary<string, string>());
                 // The numeric setter can only overwrite a key that already exists. An out-of-range
                 // column does nothing, but the rows have already been padded by then.
-                var colsArr = _r[row].Keys.ToList();
-                if (col >= 0 && col < colsArr.Count) _r[row][colsArr[col]] = value;
+                var columns = _rows[row].Keys.ToList();
+                if (col >= 0 && col < columns.Count) _rows[row][columns[col]] = value;
             }
         }
         public void AddRow(params string[] values)
         {
-            var d = new Dictionary<string, string>();
+            var row = new Dictionary<string, string>();
             // Values get the keys "Column1", "Column2" and so on. AddRow("a","b") stores
             // {Column1:"a", Column2:"b"}, so this[row,"Column2"] returns "b".
-            for (int i = 0; i < values.Length; i++) d["Column" + (i + 1)] = values[i];
-            _r.Add(d);
+            for (int i = 0; i < values.Length; i++) row["Column" + (i + 1)] = values[i];
+            _rows.Add(row);
         }
         /// <summary>
         /// An index out of range is ignored instead of throwing.
         /// </summary>
-        public void DeleteRow(int i) { if (i >= 0 && i < _r.Count) _r.RemoveAt(i); }
-        public void Clear() => _r.Clear();
+        public void DeleteRow(int i) { if (i >= 0 && i < _rows.Count) _rows.RemoveAt(i); }
+        public void Clear() => _rows.Clear();
         /// <summary>
         /// Rows without the column are skipped, so the result can hold fewer items than RowCount.
         /// </summary>
         public IEnumerable<string> GetColumnValues(string cn)
-            => _r.Where(r => r.ContainsKey(cn)).Select(r => r[cn]);
+            => _rows.Where(r => r.ContainsKey(cn)).Select(r => r[cn]);
     }
 
     // ── Variable ─────────────────────────────────
@@ -201,23 +201,23 @@ namespace ZennoPosterStub
     // ── VariableCollection ───────────────────────
     public class VariableCollection
     {
-        private readonly Dictionary<string, Variable> _v =
+        private readonly Dictionary<string, Variable> _variables =
             new Dictionary<string, Variable>(StringComparer.OrdinalIgnoreCase);
         public Variable this[string n]
         {
             // Reading a missing name creates the variable, so ContainsKey(n) is true afterwards.
-            get { if (!_v.ContainsKey(n)) _v[n] = new Variable(); return _v[n]; }
+            get { if (!_variables.ContainsKey(n)) _variables[n] = new Variable(); return _variables[n]; }
         }
-        public IEnumerable<string> Keys => _v.Keys;
+        public IEnumerable<string> Keys => _variables.Keys;
         /// <summary>
         /// An existing variable keeps its value. Only a missing name gets a fresh Variable holding
         /// "".
         /// </summary>
         public void QuickCreateVariable(string n)
         {
-            if (!_v.ContainsKey(n)) _v[n] = new Variable();
+            if (!_variables.ContainsKey(n)) _variables[n] = new Variable();
         }
-        public bool ContainsKey(string n) => _v.ContainsKey(n);
+        public bool ContainsKey(string n) => _variables.ContainsKey(n);
     }
 
     // ── CookieContainerStub ──────────────────────
@@ -553,15 +553,15 @@ namespace ZennoPosterStub
     // ── HtmlElementCollection ────────────────────
     public class HtmlElementCollection : IEnumerable<HtmlElement>
     {
-        private readonly List<HtmlElement> _i = new List<HtmlElement>();
-        public int Count => _i.Count;
+        private readonly List<HtmlElement> _elements = new List<HtmlElement>();
+        public int Count => _elements.Count;
         /// <summary>
         /// An index out of range throws ArgumentOutOfRangeException, unlike JArrayStub, which
         /// returns an empty token.
         /// </summary>
-        public HtmlElement this[int idx] => _i[idx];
-        public void Add(HtmlElement it) => _i.Add(it);
-        public IEnumerator<HtmlElement> GetEnumerator() => _i.GetEnumerator();
+        public HtmlElement this[int idx] => _elements[idx];
+        public void Add(HtmlElement it) => _elements.Add(it);
+        public IEnumerator<HtmlElement> GetEnumerator() => _elements.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -610,39 +610,39 @@ namespace ZennoPosterStub
 
     public class JObjectStub
     {
-        private readonly Dictionary<string, JTokenStub> _p = new Dictionary<string, JTokenStub>();
+        private readonly Dictionary<string, JTokenStub> _properties = new Dictionary<string, JTokenStub>();
         public static JObjectStub Parse(string j) => new JObjectStub();
         
         /// <summary>
         /// A missing key returns a new empty token that is not stored.
         /// </summary>
-        public JTokenStub this[string k] => _p.ContainsKey(k) ? _p[k] : new JTokenStub();
-        public bool ContainsKey(string k) => _p.ContainsKey(k);
-        public IEnumerable<string> Properties() => _p.Keys;
+        public JTokenStub this[string k] => _properties.ContainsKey(k) ? _properties[k] : new JTokenStub();
+        public bool ContainsKey(string k) => _properties.ContainsKey(k);
+        public IEnumerable<string> Properties() => _properties.Keys;
     }
     
     public class JArrayStub
     {
-        private readonly List<JTokenStub> _i = new List<JTokenStub>();
+        private readonly List<JTokenStub> _items = new List<JTokenStub>();
         public static JArrayStub Parse(string j) => new JArrayStub();
         /// <summary>
         /// Only the upper bound is checked. A negative index passes the test and throws from the
         /// list.
         /// </summary>
-        public JTokenStub this[int idx] => idx < _i.Count ? _i[idx] : new JTokenStub();
-        public int Count => _i.Count;
-        public IEnumerable<JTokenStub> Children() => _i;
+        public JTokenStub this[int idx] => idx < _items.Count ? _items[idx] : new JTokenStub();
+        public int Count => _items.Count;
+        public IEnumerable<JTokenStub> Children() => _items;
     }
     
     public class JTokenStub
     {
-        private string _v = "";
+        private string _value = "";
         /// <summary>
         /// A null token converts to "". Text that does not parse, or is null, converts to 0.
         /// </summary>
-        public static implicit operator string(JTokenStub t) => t?._v ?? "";
-        public static implicit operator int(JTokenStub t) => int.TryParse(t?._v, out int r) ? r : 0;
-        public override string ToString() => _v ?? "";
+        public static implicit operator string(JTokenStub t) => t?._value ?? "";
+        public static implicit operator int(JTokenStub t) => int.TryParse(t?._value, out int r) ? r : 0;
+        public override string ToString() => _value ?? "";
         /// <summary>
         /// Nested lookups always return a fresh empty token, so chained access like t["a"][0] never
         /// throws.
