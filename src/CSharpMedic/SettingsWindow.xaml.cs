@@ -57,9 +57,9 @@ namespace CSharpMedic
             _config.LmStudio.Model = ModelTextBox.Text;
             // Text that is not an integer, including empty, falls back to 50, 120 and 5. Zero and
             // negative numbers are kept.
-            _config.Healing.MaxIterations = int.TryParse(MaxIterTextBox.Text, out var mi) ? mi : 50;
-            _config.Healing.AiTimeoutSeconds = int.TryParse(TimeoutTextBox.Text, out var to) ? to : 120;
-            _config.Healing.MaxRetries = int.TryParse(RetriesTextBox.Text, out var r) ? r : 5;
+            _config.Healing.MaxIterations = int.TryParse(MaxIterTextBox.Text, out var maxIterations) ? maxIterations : 50;
+            _config.Healing.AiTimeoutSeconds = int.TryParse(TimeoutTextBox.Text, out var timeout) ? timeout : 120;
+            _config.Healing.MaxRetries = int.TryParse(RetriesTextBox.Text, out var retries) ? retries : 5;
             _config.Healing.Verbose = VerboseCheckBox.IsChecked ?? false;
             _config.Output.DryRun = DryRunCheckBox.IsChecked ?? false;
             // An indeterminate box leaves optimization on, while the other two options turn off.

@@ -148,8 +148,7 @@ namespace CSharpMedic.Services
                 }
 
                 var errorHash = ComputeErrorHash(diagnostics);
-                int repeatCount;
-                if (!_errorRepeats.TryGetValue(errorHash, out repeatCount))
+                if (!_errorRepeats.TryGetValue(errorHash, out int repeatCount))
                 {
                     _errorRepeats[errorHash] = 1;
                     repeatCount = 1;

@@ -461,7 +461,7 @@ public class CompilationHelper
             }
             catch { }
 
-            // Полный RuntimeRef: MSIX install follder / publish exe часто без сборки localappdata; TRUSTED_PLATFORM_ASSEMBLIES — fallback.
+            // Полный RuntimeRef: MSIX install folder / publish exe часто без сборки localappdata; TRUSTED_PLATFORM_ASSEMBLIES — fallback.
             var trusted = AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES") as string;
             if (!string.IsNullOrEmpty(trusted))
             {
