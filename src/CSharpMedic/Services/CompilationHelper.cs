@@ -343,11 +343,9 @@ public class CompilationHelper
         bool needsAwait = false;
         try
         {
-            var testTree = CSharpSyntaxTree.ParseText(cleaned);
-            var root = testTree.GetRoot();
             // Only a real await expression in the parse tree makes Run async, so the word "await"
             // in a string or identifier does not count.
-            needsAwait = root.DescendantNodes().OfType<AwaitExpressionSyntax>().Any();
+            needsAwait = scriptRoot.DescendantNodes().OfType<AwaitExpressionSyntax>().Any();
         }
         catch
         {
